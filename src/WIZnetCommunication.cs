@@ -11,6 +11,12 @@ namespace WIZnetLib
     {
         private UdpClient _socket;
 
+        /// <summary>
+        /// Address every broadcast goes to: scans, and sets or resets with no known address or when
+        /// forced. 255.255.255.255 unless set, e.g. to a subnet's broadcast address.
+        /// </summary>
+        public IPAddress BroadcastAddress { get; set; } = IPAddress.Broadcast;
+
         public WIZnetCommunication()
         {
             // Receive blocks at most 200 ms, so a quiet network lets the polling loop check its
@@ -42,7 +48,7 @@ namespace WIZnetLib
             var toSend = WIZnetDeviceConfig.CreateGetPacket(password);
 
             // broadcast the scan request
-            _socket.Send(toSend, toSend.Length, new IPEndPoint(IPAddress.Broadcast, 50001));
+            _socket.Send(toSend, toSend.Length, new IPEndPoint(BroadcastAddress, 50001));
 
             // collect results
             var found = new List<WIZnetDeviceConfig>();
@@ -88,7 +94,7 @@ namespace WIZnetLib
             var toSend = WIZnetDeviceConfig.CreateGetPacket(password);
 
             // broadcast the scan request
-            _socket.Send(toSend, toSend.Length, new IPEndPoint(IPAddress.Broadcast, 50001));
+            _socket.Send(toSend, toSend.Length, new IPEndPoint(BroadcastAddress, 50001));
 
             var startTime = DateTime.UtcNow;
             while ((DateTime.UtcNow - startTime).TotalMilliseconds < timeoutMs)
@@ -121,11 +127,11 @@ namespace WIZnetLib
             // With no known address the set command is broadcast; the MAC in the packet header
             // still selects the device.
             if (target == null)
-                target = IPAddress.Broadcast;
+                target = BroadcastAddress;
             // Broadcast also reaches a device whose IP is on another subnet than the host, where
             // unicast would not be routed.
             if (forceBroadcast)
-                target = IPAddress.Broadcast;
+                target = BroadcastAddress;
 
             // send the set command
             var toSend = config.CreateSetPacket(password);
@@ -143,9 +149,9 @@ namespace WIZnetLib
             // choose target ip address
             IPAddress target = config.LastKnownIPAddress;
             if (target == null)
-                target = IPAddress.Broadcast;
+                target = BroadcastAddress;
             if (forceBroadcast)
-                target = IPAddress.Broadcast;
+                target = BroadcastAddress;
 
             // send the factory reset command
             var toSend = config.CreateFactoryResetPacket();
@@ -163,7 +169,7 @@ namespace WIZnetLib
             var toSend = WIZnetDeviceConfig.CreateGetPacket(password, macAddress);
 
             // broadcast the request
-            _socket.Send(toSend, toSend.Length, new IPEndPoint(IPAddress.Broadcast, 50001));
+            _socket.Send(toSend, toSend.Length, new IPEndPoint(BroadcastAddress, 50001));
 
             // Replies that do not match keep the loop running until the deadline.
             var startTime = DateTime.UtcNow;
@@ -200,7 +206,7 @@ namespace WIZnetLib
             var toSend = WIZnetDeviceConfig.CreateGetPacket(password);
 
             // broadcast the request
-            _socket.Send(toSend, toSend.Length, new IPEndPoint(IPAddress.Broadcast, 50001));
+            _socket.Send(toSend, toSend.Length, new IPEndPoint(BroadcastAddress, 50001));
 
             var startTime = DateTime.UtcNow;
             while ((DateTime.UtcNow - startTime).TotalMilliseconds < timeoutMs)
