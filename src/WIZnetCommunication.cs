@@ -161,7 +161,7 @@ namespace WIZnetLib
 
         /// <summary>
         /// The request carries the MAC in its header; the comparison below also drops replies from
-        /// other devices, and works because MACAddress is upper case with colons.
+        /// other devices, and ignores case, as MACAddress is upper case with colons.
         /// </summary>
         public WIZnetDeviceConfig GetConfiguration(string password, string macAddress, int timeoutMs)
         {
@@ -185,7 +185,7 @@ namespace WIZnetLib
                     var found_dev = new WIZnetDeviceConfig(receiveBuffer, groupEP.Address);
 
                     // return
-                    if(found_dev.MACAddress == macAddress)
+                    if(string.Equals(found_dev.MACAddress, macAddress, StringComparison.OrdinalIgnoreCase))
                         return found_dev;
                 }
                 catch (System.Exception)

@@ -56,6 +56,7 @@ namespace WIZnetLib.Tests
         public void GetConfigurationPicksTheDevice()
         {
             Assert.Equal(SecondAddress, _communication.GetConfiguration("", SecondMac, 500).LastKnownIPAddress);
+            Assert.Equal(SecondMac, _communication.GetConfiguration("", SecondMac.ToLower(), 500).MACAddress);
             Assert.Equal(SecondMac, _communication.GetConfiguration("", SecondAddress, 500).MACAddress);
         }
 
