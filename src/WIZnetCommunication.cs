@@ -161,7 +161,7 @@ namespace WIZnetLib
 
         /// <summary>
         /// The request carries the MAC in its header; the comparison below also drops replies from
-        /// other devices, and ignores case, as MACAddress is upper case with colons.
+        /// other devices, and ignores case, so a lower-case MAC also matches.
         /// </summary>
         public WIZnetDeviceConfig GetConfiguration(string password, string macAddress, int timeoutMs)
         {
