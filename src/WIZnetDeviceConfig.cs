@@ -476,14 +476,14 @@ namespace WIZnetLib
         {
             var result = new byte[6];
 
-            var eaSplit = macAddress.Split(':');
+            var macGroups = macAddress.Split(':');
             // Exactly six colon-separated hex groups are required; a bad group makes
             // Convert.ToByte throw.
-            if (eaSplit.Length != 6)
+            if (macGroups.Length != 6)
                 throw new ArgumentException();
 
             for (int i = 0; i < 6; i++)
-                result[i] = Convert.ToByte(eaSplit[i], 16);
+                result[i] = Convert.ToByte(macGroups[i], 16);
 
             return result;
         }
@@ -497,9 +497,9 @@ namespace WIZnetLib
             var result = new List<byte>();
 
             // convert command to bytes
-            var temp = enc.GetBytes(command);
+            var commandBytes = enc.GetBytes(command);
             // Every command key must encode to exactly two bytes.
-            if (temp.Length != 2)
+            if (commandBytes.Length != 2)
                 throw new ArgumentException();
 
             // set default value
@@ -507,7 +507,7 @@ namespace WIZnetLib
                 data = new byte[0];
 
             // build result
-            result.AddRange(temp);
+            result.AddRange(commandBytes);
             // Data bytes go in unescaped, so a value holding CR LF would split into an extra line
             // on the device side.
             result.AddRange(data);
