@@ -8,8 +8,8 @@ using Xunit;
 namespace WIZnetLib.Tests
 {
     /// <summary>
-    /// Runs the jobs against two stand-in devices on loopback; the only test class with devices,
-    /// so no other test's devices answer.
+    /// Runs the library's calls against two stand-in devices on loopback; the only test class
+    /// with devices, so no other test's devices answer.
     /// </summary>
     public class NetworkTests : IDisposable
     {
